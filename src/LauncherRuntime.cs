@@ -45,7 +45,7 @@ internal sealed class RefreshState {
       t["first_failure"] = FirstFailure; t["last_skew"] = LastSkew; t["failures"] = Failures;
       t["last_status"] = LastStatus; t["last_source"] = LastSource; t["notified"] = Notified;
       Directory.CreateDirectory(env.DataDirectory);
-      var path = PathOf(env), tmp = path + ".tmp";
+      var path = PathOf(env); var tmp = path + ".tmp";
       File.WriteAllText(tmp, Js.Serializer.Serialize(t), new UTF8Encoding(false));
       if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
     } catch (Exception) { /* an unsaved refresh attempt only costs re-asking the server */ }

@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using System.IO;
+
+// Jobs 1-3: the window-less commands, run as the Task Scheduler and the uninstaller run them.
+public class CommandTests
+{
+    [Fact]
+    public void RefreshLicenseBindsRefreshesAndRecordsTheClockNotice()
+    {
+        string profile = Launcher.Temp();
+        var session = new MockSessionStore(Path.Combine(profile, "Launcher"));
+        session.Session = "demo.session"; session.Email = "qa@example.com"; session.ExpiresAt = LauncherApi.Now() + 3600;
+        session.Save();
+
+        var run = Launcher.Run("--refresh-license", "--profile", profile, "--mock", "clock-ahead", "--qa-bind");
+
+        Assert.Equal(0, run.Code);
+        string trace = File.ReadAllText(Path.Combine(profile, "refresh-trace.log"));
+        Assert.Contains("qa-bind ok write=none", trace);
+        Assert.Contains("refresh status=ok", trace);
+        var state = Js.Serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(profile, "Launcher", "refresh-state.json")));
+        Assert.Equal("ok", state["last_status"]);
+        Assert.True(Js.Long(state, "last_skew") > 86400);
+        Assert.Contains("\"kind\":\"clock\"", File.ReadAllText(Path.Combine(profile, "notices.ndjson")));
+    }
+
+    [Fact]
+    public void RefreshLicenseWithoutABoundComputerDoesNothing()
+    {
+        string profile = Launcher.Temp();
+        Assert.Equal(0, Launcher.Run("--refresh-license", "--profile", profile, "--mock", "demo").Code);
+        Assert.False(File.Exists(Path.Combine(profile, "Launcher", "refresh-state.json")));
+        Assert.Equal(2, Launcher.Run("--refresh-license", "--mock", "demo").Code);
+    }
+
+    [Fact]
+    public void RefreshTaskOnWritesTheTaskAndOffRemovesIt()
+    {
+        string profile = Launcher.Temp();
+        var on = Launcher.Run("--refresh-task", "on", "--profile", profile);
+        Assert.Equal(0, on.Code);
+        Assert.Contains("\"ensure\":\"qa-written\"", on.Out);
+        Assert.Contains("--refresh-license", File.ReadAllText(Path.Combine(profile, "refresh-task.xml")));
+
+        var off = Launcher.Run("--refresh-task", "off", "--profile", profile);
+        Assert.Contains("\"enabled\":false", off.Out);
+        Assert.Contains("\"ensure\":\"qa-removed\"", off.Out);
+        Assert.False(File.Exists(Path.Combine(profile, "refresh-task.xml")));
+        Assert.Equal(2, Launcher.Run("--refresh-task", "on").Code);
+    }
+
+    [Fact]
+    public void UnregisterRemovesTheTaskAndReportsJson()
+    {
+        string profile = Launcher.Temp();
+        Launcher.Run("--refresh-task", "on", "--profile", profile);
+        var run = Launcher.Run("--unregister", "--profile", profile);
+        Assert.Equal(0, run.Code);
+        Assert.Equal("{\"task\":\"qa-removed\",\"registry\":\"skipped: no registry in this launch\"}", run.Lines[0]);
+        Assert.False(File.Exists(Path.Combine(profile, "refresh-task.xml")));
+        Assert.Contains("\"task\":\"absent\"", Launcher.Run("--unregister", "--profile", profile).Out);
+    }
+}
