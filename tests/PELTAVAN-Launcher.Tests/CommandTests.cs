@@ -60,4 +60,24 @@ public class CommandTests
         Assert.False(File.Exists(Path.Combine(profile, "refresh-task.xml")));
         Assert.Contains("\"task\":\"absent\"", Launcher.Run("--unregister", "--profile", profile).Out);
     }
+
+    [Fact]
+    public void OutsideQaTheWindowRegistersTheTaskAndUnregisterRemovesIt()
+    {
+        string home = Launcher.Temp();
+        var env = new Dictionary<string, string> { { "HOME", home }, { "XDG_DATA_HOME", Path.Combine(home, "data") },
+            { "PATH", Path.Combine(Launcher.Stubs, "schtasks") + ":" + System.Environment.GetEnvironmentVariable("PATH") } };
+        string task = Path.Combine(home, "data", "schtasks", RefreshTask.Name + ".xml");
+        using (var w = new Launcher.Window(env))
+        {
+            w.Next("window-state");
+            for (int i = 0; i < 100 && !File.Exists(task); i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(0, w.Close());
+        }
+        Assert.Contains("<Arguments>--refresh-license</Arguments>", File.ReadAllText(task, System.Text.Encoding.Unicode));
+        var run = Launcher.Run(env, "--unregister");
+        Assert.Equal(0, run.Code);
+        Assert.Equal("{\"task\":\"removed\",\"registry\":\"removed\"}", run.Lines[0]);
+        Assert.False(File.Exists(task));
+    }
 }

@@ -8,7 +8,7 @@ using System.IO;
 internal static class Launcher
 {
     internal static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PELTAVAN-Launcher.exe");
-    private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
+    internal static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
     internal static readonly string Registry = MachineRegistry();
 
     private static string MachineRegistry()
