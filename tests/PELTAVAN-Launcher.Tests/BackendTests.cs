@@ -110,19 +110,10 @@ public class BackendTests
         Assert.Equal("update", state["action"]);
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     // A loopback server of the test's own: the first answer breaks half way, the next honours Range.
     private static string Serve(byte[] body, bool breakFirst, long announced)
     {
-        int port = FreePort();
+        int port = Launcher.FreePort();
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();

@@ -17,7 +17,7 @@ public sealed class StandInServer : IDisposable
 
     public StandInServer()
     {
-        int port = HttpTests.FreePort();
+        int port = Launcher.FreePort();
         Base = "http://127.0.0.1:" + port;
         process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Launcher.Stubs, "server", "server.py") + "\" --port " + port) { UseShellExecute = false });
         for (int i = 0; i < 100; i++)
@@ -36,28 +36,12 @@ public class HttpTests : IClassFixture<StandInServer>
     private readonly StandInServer server;
     public HttpTests(StandInServer server) { this.server = server; }
 
-    internal static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    private static Dictionary<string, object> Args(params object[] pairs)
-    {
-        var d = new Dictionary<string, object>();
-        for (int i = 0; i + 1 < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
-        return d;
-    }
-
     private Launcher.Window SignedIn(string email)
     {
         var w = new Launcher.Window(null, "--profile", Launcher.Temp(), "--api", "http", "--api-base", server.Base);
-        var code = Js.Str(Launcher.Data(w.Api("request-code", Args("email", email))), "demo_code");
+        var code = Js.Str(Launcher.Data(w.Api("request-code", Launcher.Args("email", email))), "demo_code");
         Assert.Equal(6, code.Length);
-        Assert.Equal(email, Js.Str(Js.Dict(Launcher.Data(w.Api("verify-code", Args("email", email, "code", code))), "account"), "email"));
+        Assert.Equal(email, Js.Str(Js.Dict(Launcher.Data(w.Api("verify-code", Launcher.Args("email", email, "code", code))), "account"), "email"));
         return w;
     }
 
@@ -79,7 +63,7 @@ public class HttpTests : IClassFixture<StandInServer>
         {
             Assert.Equal("none", Js.Str(Launcher.Data(w.Api("entitlement")), "kind"));
             Assert.Equal(2, ((ArrayList)Launcher.Data(w.Api("plans"))["plans"]).Count);
-            Assert.Equal("unpaid", Js.Str(Launcher.Data(w.Api("checkout", Args("plan", "m1"))), "status"));
+            Assert.Equal("unpaid", Js.Str(Launcher.Data(w.Api("checkout", Launcher.Args("plan", "m1"))), "status"));
             Assert.Equal("none", Js.Str(Launcher.Data(w.Api("entitlement")), "status"));
         }
     }
@@ -107,9 +91,9 @@ public class HttpTests : IClassFixture<StandInServer>
     {
         using (var w = new Launcher.Window(null, "--profile", Launcher.Temp(), "--mock", "demo"))
         {
-            w.Send(Args("action", "account", "id", 1, "method", "GET", "path", "/me", "body", null));
+            w.Send(Launcher.Args("action", "account", "id", 1, "method", "GET", "path", "/me", "body", null));
             Assert.Equal(401, Js.Long(Js.Dict(w.Next("account", 1), "value"), "status"));
-            w.Send(Args("action", "account", "id", 2, "method", "POST", "path", "/auth/request-code", "body", Args("email", "pipe@example.com")));
+            w.Send(Launcher.Args("action", "account", "id", 2, "method", "POST", "path", "/auth/request-code", "body", Launcher.Args("email", "pipe@example.com")));
             var value = Js.Dict(w.Next("account", 2), "value");
             Assert.Equal(200, Js.Long(value, "status"));
             Assert.Equal(6, Js.Str(Js.Dict(value, "body"), "development_code").Length);
@@ -119,7 +103,7 @@ public class HttpTests : IClassFixture<StandInServer>
     // A loopback server of the test's own for the answers the stand-in never gives: /STATUS/… answers STATUS.
     private static string Answers(List<string> seen)
     {
-        int port = FreePort();
+        int port = Launcher.FreePort();
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 
 // Starts the built launcher as its users do, under Mono, with a QA profile in a temporary folder.
 internal static class Launcher
@@ -20,6 +21,10 @@ internal static class Launcher
         return dir;
     }
 
+    // The launcher's own temporary folder: it never runs from there, wherever the build lies.
+    private static readonly string TempRoot = Temp();
+    internal static readonly List<string> Errors = new List<string>();
+
     internal static string Temp()
     {
         string dir = Path.Combine(Path.GetTempPath(), "peltavan-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -36,9 +41,10 @@ internal static class Launcher
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
         };
         info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
+        info.EnvironmentVariables["TMPDIR"] = TempRoot;
         if (env != null) foreach (var pair in env) info.EnvironmentVariables[pair.Key] = pair.Value;
         var p = Process.Start(info);
-        p.ErrorDataReceived += delegate { };
+        p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (Errors) Errors.Add(e.Data); };
         p.BeginErrorReadLine();
         return p;
     }
@@ -65,11 +71,13 @@ internal static class Launcher
         private readonly List<Dictionary<string, object>> seen = new List<Dictionary<string, object>>();
         private int nextId = 1;
 
+        private readonly string[] args;
+
         internal Window(Dictionary<string, string> env, params string[] args)
         {
+            this.args = args;
             process = Start(env, args);
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
-            process.BeginOutputReadLine();
+            new Thread(() => { string line; while ((line = process.StandardOutput.ReadLine()) != null) lines.Add(line); }) { IsBackground = true }.Start();
         }
 
         internal void Send(Dictionary<string, object> message) { process.StandardInput.WriteLine(Js.Serializer.Serialize(message)); process.StandardInput.Flush(); }
@@ -89,7 +97,10 @@ internal static class Launcher
                 if (match(message)) return message;
                 seen.Add(message);
             }
-            throw new TimeoutException("no " + type + " message");
+            int at = Array.IndexOf(args, "--profile");
+            string trace = at < 0 ? "" : Path.Combine(args[at + 1], "shell-trace.log");
+            lock (Errors) throw new TimeoutException("no " + type + " message; exited=" + process.HasExited + " seen=" + seen.Count + " " + string.Join("\n", Errors)
+                + (File.Exists(trace) ? File.ReadAllText(trace) : ""));
         }
 
         internal Dictionary<string, object> Api(string call, Dictionary<string, object> args = null)
@@ -107,6 +118,22 @@ internal static class Launcher
         }
 
         public void Dispose() { if (!process.HasExited) process.Kill(); process.Dispose(); }
+    }
+
+    internal static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    internal static Dictionary<string, object> Args(params object[] pairs)
+    {
+        var d = new Dictionary<string, object>();
+        for (int i = 0; i + 1 < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
+        return d;
     }
 
     internal static Dictionary<string, object> Data(Dictionary<string, object> reply) { return Js.Dict(reply, "data"); }

@@ -6,13 +6,6 @@ using System.IO;
 // Jobs 4-11 and 13: the window with the WebView2 stand-in, driven by the page's messages on its standard input.
 public class WindowTests
 {
-    private static Dictionary<string, object> Args(params object[] pairs)
-    {
-        var d = new Dictionary<string, object>();
-        for (int i = 0; i + 1 < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
-        return d;
-    }
-
     private static Launcher.Window Open(string profile, string scenario = "demo", params string[] more)
     {
         var args = new List<string> { "--profile", profile, "--mock", scenario };
@@ -24,8 +17,8 @@ public class WindowTests
 
     private static void SignIn(Launcher.Window w)
     {
-        var code = Js.Str(Launcher.Data(w.Api("request-code", Args("email", "qa@example.com"))), "demo_code");
-        Assert.True(Js.Bool(w.Api("verify-code", Args("email", "qa@example.com", "code", code)), "ok"));
+        var code = Js.Str(Launcher.Data(w.Api("request-code", Launcher.Args("email", "qa@example.com"))), "demo_code");
+        Assert.True(Js.Bool(w.Api("verify-code", Launcher.Args("email", "qa@example.com", "code", code)), "ok"));
     }
 
     [Fact]
@@ -61,11 +54,11 @@ public class WindowTests
     {
         using (var w = Open(Launcher.Temp()))
         {
-            Assert.Equal("code_expired", Launcher.Error(w.Api("verify-code", Args("email", "qa@example.com", "code", "123456"))));
-            var code = Js.Str(Launcher.Data(w.Api("request-code", Args("email", "qa@example.com"))), "demo_code");
+            Assert.Equal("code_expired", Launcher.Error(w.Api("verify-code", Launcher.Args("email", "qa@example.com", "code", "123456"))));
+            var code = Js.Str(Launcher.Data(w.Api("request-code", Launcher.Args("email", "qa@example.com"))), "demo_code");
             Assert.Equal(6, code.Length);
-            Assert.Equal("bad_code", Launcher.Error(w.Api("verify-code", Args("email", "qa@example.com", "code", "x"))));
-            var account = Js.Dict(Launcher.Data(w.Api("verify-code", Args("email", "qa@example.com", "code", code))), "account");
+            Assert.Equal("bad_code", Launcher.Error(w.Api("verify-code", Launcher.Args("email", "qa@example.com", "code", "x"))));
+            var account = Js.Dict(Launcher.Data(w.Api("verify-code", Launcher.Args("email", "qa@example.com", "code", code))), "account");
             Assert.Equal("qa@example.com", Js.Str(account, "email"));
             Assert.Equal("qa@example.com", Js.Str(Js.Dict(Launcher.Data(w.Api("me")), "account"), "email"));
             Assert.True(Js.Bool(w.Api("logout"), "ok"));
@@ -83,11 +76,11 @@ public class WindowTests
             SignIn(w);
             Assert.Equal("active", Js.Str(Launcher.Data(w.Api("entitlement")), "status"));
             Assert.Single((ArrayList)Launcher.Data(w.Api("plans"))["plans"]);
-            Assert.True(Js.Bool(Launcher.Data(w.Api("quote", Args("plan", "m1", "code", "nordtone"))), "code_ok"));
-            Assert.Equal("autorenew_consent_required", Launcher.Error(w.Api("checkout", Args("plan", "m1", "autorenew", true))));
-            var consent = Args("autorenew", true, "text_version", "2026-01");
-            Assert.Equal("not_connected", Launcher.Error(w.Api("checkout", Args("plan", "m1", "autorenew", true, "consent", consent))));
-            Assert.Equal("promo_invalid", Launcher.Error(w.Api("promo", Args("code", "SPRING"))));
+            Assert.True(Js.Bool(Launcher.Data(w.Api("quote", Launcher.Args("plan", "m1", "code", "nordtone"))), "code_ok"));
+            Assert.Equal("autorenew_consent_required", Launcher.Error(w.Api("checkout", Launcher.Args("plan", "m1", "autorenew", true))));
+            var consent = Launcher.Args("autorenew", true, "text_version", "2026-01");
+            Assert.Equal("not_connected", Launcher.Error(w.Api("checkout", Launcher.Args("plan", "m1", "autorenew", true, "consent", consent))));
+            Assert.Equal("promo_invalid", Launcher.Error(w.Api("promo", Launcher.Args("code", "SPRING"))));
             Assert.Null(Launcher.Data(w.Api("ref"))["code"]);
         }
     }
@@ -101,9 +94,9 @@ public class WindowTests
             SignIn(w);
             var orders = (ArrayList)Launcher.Data(w.Api("orders"))["orders"];
             Assert.Equal("DEMO-0002", Js.Str((Dictionary<string, object>)orders[0], "number"));
-            w.Send(Args("action", "open-receipt", "number", "DEMO-0002"));
-            w.Send(Args("action", "open-doc", "doc", "offer"));
-            w.Send(Args("action", "open-doc", "doc", "https://elsewhere.example/"));
+            w.Send(Launcher.Args("action", "open-receipt", "number", "DEMO-0002"));
+            w.Send(Launcher.Args("action", "open-doc", "doc", "offer"));
+            w.Send(Launcher.Args("action", "open-doc", "doc", "https://elsewhere.example/"));
             w.Api("ref");
         }
         Assert.Equal("doc-offer vendor.example\r\n", File.ReadAllText(Path.Combine(profile, "opened-urls.txt")));
@@ -121,8 +114,8 @@ public class WindowTests
             Assert.Equal("none", Js.Str(bound, "write"));
             Assert.Equal("missing", Js.Str(w.Next("license"), "state"));
             Assert.Equal(2, ((ArrayList)Launcher.Data(w.Api("devices"))["devices"]).Count);
-            Assert.Single((ArrayList)Launcher.Data(w.Api("deactivate", Args("id", "D-demo-studio")))["devices"]);
-            Assert.Equal("invalid_request", Launcher.Error(w.Api("deactivate", Args("id", "D-demo-studio"))));
+            Assert.Single((ArrayList)Launcher.Data(w.Api("deactivate", Launcher.Args("id", "D-demo-studio")))["devices"]);
+            Assert.Equal("invalid_request", Launcher.Error(w.Api("deactivate", Launcher.Args("id", "D-demo-studio"))));
         }
     }
 
@@ -163,7 +156,7 @@ public class WindowTests
             var releases = Launcher.Data(w.Api("releases"));
             Assert.Equal(2, ((ArrayList)releases["releases"]).Count);
             Assert.False(Js.Bool(releases, "verified"));
-            w.Send(Args("action", "plugin-install", "version", "0.6.68"));
+            w.Send(Launcher.Args("action", "plugin-install", "version", "0.6.68"));
             Assert.Equal("Для установки нужна подписка или бета-доступ.", Js.Str(w.Next("plugin-progress"), "message"));
             Assert.Equal("error", Js.Str(w.Next("plugin"), "result"));
             w.Send("plugin-cancel");
@@ -180,11 +173,11 @@ public class WindowTests
             w.Send("refresh-task-get");
             Assert.Equal("carine", Js.Str(w.Next("agent"), "agent"));
             Assert.Equal("qa", Js.Str(w.Next("refresh-task"), "task"));
-            w.Send(Args("action", "agent-set", "agent", "eric"));
+            w.Send(Launcher.Args("action", "agent-set", "agent", "eric"));
             var agent = w.Next("agent");
             Assert.Equal("eric", Js.Str(agent, "agent"));
             Assert.False(Js.Bool(agent, "saved"));
-            w.Send(Args("action", "refresh-task-set", "enabled", false));
+            w.Send(Launcher.Args("action", "refresh-task-set", "enabled", false));
             var task = w.Next("refresh-task");
             Assert.False(Js.Bool(task, "enabled"));
             Assert.Equal("off", Js.Str(task, "task"));
