@@ -33,12 +33,11 @@ static char *utf8(const wchar16 *s, int32_t count) {
 /* ---- user32 ---- */
 
 /* The same id for the same name in every process, in 0xC000-0xFFFF. */
-uint32_t RegisterWindowMessageW(const wchar16 *name) {
+uint32_t RegisterWindowMessage(const wchar16 *name) {
     uint32_t h = 2166136261u;
     for (; name && *name; name++) h = (h ^ *name) * 16777619u;
     return 0xC000 + h % 0x4000;
 }
-uint32_t RegisterWindowMessage(const wchar16 *name) { return RegisterWindowMessageW(name); }
 int32_t IsIconic(void *hwnd) { return 0; }
 int32_t ReleaseCapture(void) { return 1; }
 void *SendMessage(void *hwnd, int32_t msg, void *w, void *l) { return NULL; }
@@ -55,10 +54,8 @@ uint32_t GetWindowThreadProcessId(void *hwnd, uint32_t *pid) { if (pid) *pid = 0
 
 static int32_t rename_to(const char *from, const char *to, int replace) {
     struct stat st;
-    int ok;
     if (!replace && stat(to, &st) == 0) { errno = EEXIST; return 0; }
-    ok = rename(from, to) == 0;
-    return ok;
+    return rename(from, to) == 0;
 }
 
 int32_t MoveFileExW(const wchar16 *existing, const wchar16 *replacement, uint32_t flags) {
