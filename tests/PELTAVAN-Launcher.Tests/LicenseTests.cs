@@ -25,7 +25,6 @@ public class LicenseTests
     private static string Sk(int kv, byte[] x)
     {
         var blob = new byte[62];
-        blob[0] = 1; blob[1] = (byte)kv;
         new Random(kv).NextBytes(blob);
         blob[0] = 1; blob[1] = (byte)kv;
         var aad = new List<byte> { blob[0], blob[1] };
