@@ -122,8 +122,6 @@ class Handler(BaseHTTPRequestHandler):
         status, doc = answer(self.server.state, self.command, self.path, body, self.headers)
         data = json.dumps(doc, ensure_ascii=False).encode("utf-8")
         self.send_response(status)
-        if "retry_after" in doc:
-            self.send_header("Retry-After", str(doc["retry_after"]))
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()

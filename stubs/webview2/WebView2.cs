@@ -88,27 +88,20 @@ namespace Microsoft.Web.WebView2.Core {
         }
 
         public void Navigate(string uri) {
+            Uri parsed;
+            string folder;
+            Start(uri, uri, Uri.TryCreate(uri, UriKind.Absolute, out parsed) && hosts.TryGetValue(parsed.Host, out folder)
+                && File.Exists(Path.Combine(folder, Uri.UnescapeDataString(parsed.AbsolutePath).TrimStart('/'))));
+        }
+
+        public void NavigateToString(string html) { Start("data:text/html," + Uri.EscapeDataString(html), "about:blank", true); }
+
+        // NavigationStarting, honouring Cancel, then NavigationCompleted; the page's messages are read from then on.
+        private void Start(string uri, string address, bool success) {
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             if (NavigationStarting != null) NavigationStarting(this, starting);
             if (starting.Cancel) return;
-            source = uri;
-            Uri parsed;
-            string folder;
-            bool found = Uri.TryCreate(uri, UriKind.Absolute, out parsed) && hosts.TryGetValue(parsed.Host, out folder)
-                && File.Exists(Path.Combine(folder, Uri.UnescapeDataString(parsed.AbsolutePath).TrimStart('/')));
-            Complete(found);
-        }
-
-        public void NavigateToString(string html) {
-            var starting = new CoreWebView2NavigationStartingEventArgs { Uri = "data:text/html," + Uri.EscapeDataString(html) };
-            if (NavigationStarting != null) NavigationStarting(this, starting);
-            if (starting.Cancel) return;
-            source = "about:blank";
-            Complete(true);
-        }
-
-        private void Complete(bool success) {
-            owner.Shown("navigate " + source + (success ? "" : " (not found)"));
+            source = address;
             owner.BeginInvoke(new Action(delegate {
                 if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = success });
                 if (success && !reading) { reading = true; new Thread(ReadPage) { IsBackground = true }.Start(); }
