@@ -181,8 +181,22 @@ public class WindowTests
             var task = w.Next("refresh-task");
             Assert.False(Js.Bool(task, "enabled"));
             Assert.Equal("off", Js.Str(task, "task"));
+            var sounds = Launcher.Args("schema", "peltavan-launcher-sound-profile", "volume", 0.5);
+            w.Send(Launcher.Args("action", "export-sound-profile", "profile", sounds));
+            SaveAs(Path.Combine(profile, "sounds.json"));
+            w.Send("agent-get");
+            w.Next("agent");
         }
         Assert.False(File.Exists(Path.Combine(profile, "refresh-task.xml")));
+        Assert.Equal("{\"schema\":\"peltavan-launcher-sound-profile\",\"volume\":0.5}", File.ReadAllText(Path.Combine(profile, "sounds.json")));
+    }
+
+    // Types the file name into the save dialog and presses Enter, as a user does.
+    private static void SaveAs(string file)
+    {
+        string script = "w=$(xdotool search --sync --name '^PELTAVAN-launcher-sound-profile.json$' | sort -n | tail -1) && sleep 1 && "
+            + "xdotool mousemove --window $w 5 5 click 1 sleep 0.5 key ctrl+a type '" + file + "' && xdotool key Return";
+        using (var p = System.Diagnostics.Process.Start("sh", "-c \"" + script + "\"")) Assert.True(p.WaitForExit(30000));
     }
 
     [Fact]

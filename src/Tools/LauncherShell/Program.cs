@@ -461,6 +461,8 @@ internal sealed class DesignPreview : Form {
             }
         } catch (ArgumentException) {
         } catch (InvalidOperationException) {
+        } catch (IOException) {
+        } catch (UnauthorizedAccessException) {
         }
     }
 
