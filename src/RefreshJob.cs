@@ -81,9 +81,9 @@ internal static class RefreshJob {
     }
 
     static int RunLocked(Dictionary<string, string> options, LauncherEnvironment env, Action<string> trace) {
-        string sk, x;
-        byte[] rawX;
-        SoundKey.ThisDevice(out sk, out x, out rawX);
+        string m, b;
+        byte[] x;
+        SoundKey.ThisDevice(out m, out b, out x);
 
         // qa: лицензию для mock можно подложить из файла.
         string mockLicense = null;
@@ -97,7 +97,7 @@ internal static class RefreshJob {
             }
         }
         ILauncherApi api = LauncherApi.Create(env.Qa ? Option(options, "api", "mock") : LauncherApi.NormalKind,
-            env, null, mockLicense, sk, delegate() { return null; });
+            env, null, mockLicense, m, delegate() { return null; });
         trace("refresh start api=" + api.Name + " qa=" + env.Qa);
 
         if (!env.Qa && !api.IsRealServer) {
@@ -105,17 +105,17 @@ internal static class RefreshJob {
             trace("refresh skipped: the real server is not connected yet");
             return 0;
         }
-        if (sk.Length != 64) {
+        if (m.Length != 64) {
             trace("refresh skipped: this PC has no code");
             return 3;
         }
 
-        LicenseKeeper keeper = new LicenseKeeper(env, sk, x, rawX, trace);
+        LicenseKeeper keeper = new LicenseKeeper(env, m, b, x, trace);
         // qa: привязка компьютера без окна.
         if (env.Qa && options.ContainsKey("qa-bind") && !api.HasDeviceKey) {
-            ActivateRequest bq = new ActivateRequest { M = sk, B = x, X = SoundKey.XField(rawX),
+            ActivateRequest request = new ActivateRequest { M = m, B = b, X = SoundKey.XField(x),
                 Name = Environment.MachineName ?? "", Launcher = "1.0.0" };
-            ApiResult bound = api.Activate(bq);
+            ApiResult bound = api.Activate(request);
             trace("qa-bind " + (bound.Ok ? "ok write=" + keeper.Apply(Js.Str(bound.Data, "license"), api.IsRealServer) : "error=" + bound.Error));
         }
         if (!api.HasDeviceKey) {
@@ -123,7 +123,7 @@ internal static class RefreshJob {
             return 0;
         }
 
-        ApiResult result = api.Refresh(sk, x, SoundKey.XField(rawX));
+        ApiResult result = api.Refresh(m, b, SoundKey.XField(x));
         long now = LauncherApi.Now();
         RefreshState state = RefreshState.Load(env);
         string status = null;

@@ -20,11 +20,11 @@ namespace Peltavan
         // Exactly one x.y.z occurrence is accepted; anything else is ambiguous.
         internal static string NewerLauncherVersion(string setupFile)
         {
-            int[] mine = VersionIn(setupFile), ours = VersionIn(Version);
-            if (mine == null || ours == null) return null;
+            int[] offered = VersionIn(setupFile), ours = VersionIn(Version);
+            if (offered == null || ours == null) return null;
             for (int i = 0; i < 3; i++)
-                if (mine[i] != ours[i])
-                    return mine[i] > ours[i] ? (mine[0] + "." + mine[1] + "." + mine[2]) : null;
+                if (offered[i] != ours[i])
+                    return offered[i] > ours[i] ? (offered[0] + "." + offered[1] + "." + offered[2]) : null;
             return null;
         }
 
