@@ -116,8 +116,8 @@ internal sealed class HttpApi : ILauncherApi
         req.AllowAutoRedirect = false;
         if (qa) req.Proxy = null; // loopback, never through a proxy
         req.Accept = "application/json";
-        req.UserAgent = "PELTAVAN-Launcher/1.0.0";
-        req.Headers["X-UV-Launcher"] = "1.0.0";
+        req.UserAgent = "PELTAVAN-Launcher/" + LauncherApi.Version;
+        req.Headers["X-UV-Launcher"] = LauncherApi.Version;
         if (plugin.Length > 0) req.Headers["X-UV-Plugin"] = plugin;
 
         if (withSession && session.Value.Length > 0)

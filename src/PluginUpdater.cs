@@ -502,7 +502,7 @@ internal sealed class PluginUpdater
                 if (isQa) request.Proxy = null;
                 request.Timeout = 15000;
                 request.ReadWriteTimeout = 30000;
-                request.UserAgent = "PELTAVAN-Launcher/1.0.0";
+                request.UserAgent = "PELTAVAN-Launcher/" + LauncherApi.Version;
                 if (file.Done > 0) request.AddRange(file.Done);
                 currentRequest = request;
                 if (cancelRequested) return "cancelled";

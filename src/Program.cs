@@ -117,7 +117,7 @@ internal sealed class DesignPreview : Form {
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "PELTAVAN", "LauncherPreview")
             : Path.Combine(launcherRoot, ".design-preview-data");
-        if (File.Exists(Path.Combine(exeRoot, "PELTAVAN-QA-COPY.txt"))) { defaultProfile = Path.Combine(launcherRoot, ".design-preview-qa-data"); }
+        if (File.Exists(Path.Combine(exeRoot, LauncherEnvironment.QaCopyMarker))) { defaultProfile = Path.Combine(launcherRoot, ".design-preview-qa-data"); }
         string arg;
         profileRoot = Path.GetFullPath(options.TryGetValue("profile", out arg) ? arg : defaultProfile);
         logRoot = packaged ? profileRoot : exeRoot;
@@ -926,7 +926,7 @@ internal sealed class DesignPreview : Form {
             B = deviceB,
             X = SoundKey.XField(deviceX),
             Name = name.Length > 64 ? name.Substring(0, 64) : name,
-            Launcher = "1.0.0"
+            Launcher = LauncherApi.Version
         };
         var installed = InstalledRelease();
         if (installed != null) {

@@ -114,7 +114,7 @@ internal static class RefreshJob {
         // qa: привязка компьютера без окна.
         if (env.Qa && options.ContainsKey("qa-bind") && !api.HasDeviceKey) {
             ActivateRequest request = new ActivateRequest { M = m, B = b, X = SoundKey.XField(x),
-                Name = Environment.MachineName ?? "", Launcher = "1.0.0" };
+                Name = Environment.MachineName ?? "", Launcher = LauncherApi.Version };
             ApiResult bound = api.Activate(request);
             trace("qa-bind " + (bound.Ok ? "ok write=" + keeper.Apply(Js.Str(bound.Data, "license"), api.IsRealServer) : "error=" + bound.Error));
         }

@@ -182,7 +182,7 @@ namespace Peltavan
         private static Dictionary<string, byte[]> R1Keys()
         {
             var d = new Dictionary<string, byte[]>();
-            byte[] p = ReleaseKeys.Point("f9d4e3a652bf2f22d69c572ec778804d7cee640e646ebf85b013970933a87e5ca7d8bf955bcdb97394586902e53e12b6c6d096449f10e10d79d793da290a527e");
+            byte[] p = ReleaseKeys.Point(ReleaseKeys.R1);
             if (p != null) d["r1"] = p;
             return d;
         }
