@@ -1,4 +1,3 @@
-using System.Web.Script.Serialization;
 
 internal enum LicenseState { Missing, NoDevice, IoError, Corrupt, UnknownKey, BadSignature, WrongProduct, WrongDevice, Expired, Expiring, Active }
 

@@ -2,17 +2,11 @@ using System;
 using System.IO;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Windows.Forms;
-using System.Drawing.Imaging;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System.Collections.Generic;
 using System.Net;
 using System.Security.Cryptography;
-using System.Threading;
-using System.Web.Script.Serialization;
 
 /// <summary>
 /// Plugin install/update machinery: download the published installer, verify its SHA-256 against the

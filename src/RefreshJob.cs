@@ -23,7 +23,7 @@ internal static class RefreshJob {
         if (unix == 0) {
             return "";
         }
-        DateTime d = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds((double)unix).ToLocalTime();
+        DateTime d = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(unix).ToLocalTime();
         return d.ToString(d.Year == DateTime.Now.Year ? "d MMMM" : "d MMMM yyyy", Ru);
     }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
-using System.Windows.Forms;
 
 // Persistent ledger of refresh outcomes. Kept in the data root and
 // deliberately INDEPENDENT of the license format: it records only facts the launcher observed,

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 internal static class ReleaseKeys {
     internal const bool Live = true;

@@ -11,10 +11,6 @@ namespace PELTAVAN.Launcher {
 	using System.Collections.Generic;
 	using System.Runtime.InteropServices;
 	using System.Text.RegularExpressions;
-	using System.Web;
-	using Microsoft.Web.WebView2.Core;
-	using Microsoft.Web.WebView2.WinForms;
-	using System.Web.Script.Serialization;
 
 #region App
 
