@@ -5,6 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 // PELTAVAN License Refresh — фоновый запуск лаунчера без окна.
 // Делает одно: раз в сутки или при входе в Windows ходит на сервер, обновляет
@@ -256,16 +257,16 @@ internal static class RefreshTask {
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
             using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(info)) {
-                string o = p.StandardOutput.ReadToEnd();
-                string e = p.StandardError.ReadToEnd();
-                if (!p.WaitForExit(30000)) {
+                Task<string> o = p.StandardOutput.ReadToEndAsync();
+                Task<string> e = p.StandardError.ReadToEndAsync();
+                if (!p.WaitForExit(30000) || !Task.WaitAll(new Task[] { o, e }, 30000)) {
                     try {
                         p.Kill();
                     } catch (Exception) {
                     }
                     return -1;
                 }
-                output = (o + " " + e).Trim();
+                output = (o.Result + " " + e.Result).Trim();
                 return p.ExitCode;
             }
         } catch (Exception ex) {

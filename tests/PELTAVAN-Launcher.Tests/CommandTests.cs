@@ -75,6 +75,11 @@ public class CommandTests
             Assert.Equal(0, w.Close());
         }
         Assert.Contains("<Arguments>--refresh-license</Arguments>", File.ReadAllText(task, System.Text.Encoding.Unicode));
+        // A schtasks that fills its error stream before it answers.
+        string noisy = Path.Combine(Launcher.Temp(), "schtasks.exe");
+        File.WriteAllText(noisy, "#!/bin/sh\nhead -c 100000 /dev/zero >&2\nexec \"" + Path.Combine(Launcher.Stubs, "schtasks", "schtasks.exe") + "\" \"$@\"\n");
+        System.Diagnostics.Process.Start("chmod", "+x \"" + noisy + "\"").WaitForExit();
+        env["PATH"] = Path.GetDirectoryName(noisy) + ":" + env["PATH"];
         var run = Launcher.Run(env, "--unregister");
         Assert.Equal(0, run.Code);
         Assert.Equal("{\"task\":\"removed\",\"registry\":\"removed\"}", run.Lines[0]);
