@@ -63,8 +63,12 @@ internal sealed class MockSessionStore
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         // Atomic: a concurrent launcher instance never reads a half-written blob.
         string tmp = path + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp";
-        File.WriteAllBytes(tmp, protectedBytes);
-        if (File.Exists(path)) File.Replace(tmp, path, null);
-        else File.Move(tmp, path);
+        try
+        {
+            File.WriteAllBytes(tmp, protectedBytes);
+            if (File.Exists(path)) File.Replace(tmp, path, null);
+            else File.Move(tmp, path);
+        }
+        finally { File.Delete(tmp); }
     }
 }

@@ -58,9 +58,13 @@ internal sealed class SecretFile
             byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(v), entropy, DataProtectionScope.CurrentUser);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             string tmp = path + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp";
-            File.WriteAllBytes(tmp, protectedBytes);
-            if (File.Exists(path)) File.Replace(tmp, path, null);
-            else File.Move(tmp, path);
+            try
+            {
+                File.WriteAllBytes(tmp, protectedBytes);
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
+            }
+            finally { File.Delete(tmp); }
             value = v;
             return true;
         }

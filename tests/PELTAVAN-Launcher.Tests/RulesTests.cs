@@ -148,5 +148,9 @@ public class RulesTests
         File.WriteAllText(Path.Combine(dir, "s.dpapi"), "junk");
         Assert.Equal("", new SecretFile(dir, "s.dpapi", "e1").Value);
         Assert.False(new SecretFile(null, "s.dpapi", "e1").Save("x"));
+        // A save that cannot take the target's place leaves no temporary file behind.
+        Directory.CreateDirectory(Path.Combine(dir, "d.dpapi"));
+        Assert.False(new SecretFile(dir, "d.dpapi", "e1").Save("x"));
+        Assert.Empty(Directory.GetFiles(dir, "*.tmp"));
     }
 }
