@@ -47,6 +47,7 @@ internal sealed class DesignPreview : Form {
     private ILauncherApi api;
     private PluginUpdater pluginUpdater;
     private readonly object apiLock = new object();
+    private readonly object deviceLock = new object();
     private long lastClockNotice;
 
     // Номер заказа → ссылка на чек.
@@ -516,8 +517,10 @@ internal sealed class DesignPreview : Form {
     }
 
     private void EnsureDevice() {
-        if (deviceM == null) {
-            SoundKey.ThisDevice(out deviceM, out deviceB, out deviceX);
+        lock (deviceLock) {
+            if (deviceM == null) {
+                SoundKey.ThisDevice(out deviceM, out deviceB, out deviceX);
+            }
         }
     }
 
